@@ -177,7 +177,7 @@ namespace PaintMagic.Pages
             // Quality only affects steps after the palette, so it rewinds to TASK_CLR_BOARD and
             // keeps the current palette.
             if ((req_quality != current_task.quality) && (current_task.task_step > PaintTask.Task_Step.TASK_SELECT_FILE))
-            { current_task.task_step = PaintTask.Task_Step.TASK_CLR_BOARD; }
+            { current_task.task_step = PaintTask.Task_Step.TASK_CLR_BOARD; current_task.quality = req_quality; }
 
             // Number colour and opacity settings only affect the final numbered picture, so they
             // rewind to TASK_IMG_TRACE, and only when that picture has already been made.
