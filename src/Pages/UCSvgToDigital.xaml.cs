@@ -233,6 +233,19 @@ namespace PaintMagic.Pages
 
             if (saveFileDialog.ShowDialog() == true)
             {
+                RenderTargetBitmap renderTargetBitmap = new RenderTargetBitmap(current_task.img_width * 900 / 96, current_task.img_height * 900 / 96, 300, 300, PixelFormats.Pbgra32);
+                svgSaveImage.Width = current_task.img_width * 3;
+                svgSaveImage.Height = current_task.img_height * 3;
+                svgSaveImage.SetImage("digital2.svg");
+                UCSvgToDigital.DoEvents(this.Dispatcher);
+                renderTargetBitmap.Render(svgSaveImage);
+
+                FileStream fileStream = new FileStream(saveFileDialog.FileName, FileMode.Create);
+                BmpBitmapEncoder encoder = new BmpBitmapEncoder();
+                encoder.Frames.Add(BitmapFrame.Create(renderTargetBitmap));
+                encoder.Save(fileStream);
+                fileStream.Close();
+                MessageBox.Show("导出完成！");
             }
 
         }
@@ -437,6 +450,7 @@ namespace PaintMagic.Pages
             current_task.digital_clr_org = org_clr;
             current_task.digital_clr = num_clr;
             current_task.digital_opacity = opacity;
+            current_task.fill_opacity = transparency;
 
             // Writes digital2.svg into the working directory; the digital tab and the line-art
             // export both read that file.
@@ -461,6 +475,13 @@ namespace PaintMagic.Pages
 
         private void tbNumberColor_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
+            System.Windows.Forms.ColorDialog colorDialog = new System.Windows.Forms.ColorDialog();
+            if (colorDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            {
+                System.Drawing.Color selectedColor = colorDialog.Color;
+                tbNumberColor.Foreground = new SolidColorBrush(Color.FromArgb(selectedColor.A, selectedColor.R, selectedColor.G, selectedColor.B));
+                tbNumberColor.Text = "#" + selectedColor.R.ToString("X2") + selectedColor.G.ToString("X2") + selectedColor.B.ToString("X2");
+            }
         }
 
 

@@ -20,7 +20,7 @@ namespace PaintMagic.Windows
         private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)
         {
             // Opens the link with the system default handler.
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(e.Uri.AbsoluteUri));
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true });
             e.Handled = true;
         }
 
