@@ -220,8 +220,9 @@ void BuildTrace(TraceState& t)
     std::vector<int> area;
     int area_count = LabelRegions(t.clr_map, w, h, area);
     t.areas.assign(area_count, TraceArea());
+    // A pixel with an index below zero is in no area and counts as outside.
     for (int p = 0; p < w * h; ++p)
-        t.areas[area[p]].clr = t.clr_map[p];
+        if (area[p] >= 0) t.areas[area[p]].clr = t.clr_map[p];
 
     // Border unit edges: horizontal (x, y)-(x+1, y) and vertical (x, y)-(x, y+1).
     auto cell = [&](int x, int y) { return (x < 0 || y < 0 || x >= w || y >= h) ? -1 : area[y * w + x]; };
@@ -660,7 +661,6 @@ DIGITAL_API void* InitTrace(const int* clr_map, int width, int height, int max_e
     t->width = width;
     t->height = height;
     t->max_error = std::max(0, max_error);
-    // Indexes below zero would mark no area: they are kept apart as their own value.
     t->clr_map.assign(clr_map, clr_map + (size_t)width * height);
     return t;
 }

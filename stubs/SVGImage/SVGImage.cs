@@ -101,13 +101,22 @@ namespace SVGImage.SVG
             return e.AncestorsAndSelf().Select(a => (string?)a.Attribute(name)).FirstOrDefault(v => v != null);
         }
 
-        /// <summary>A brush for a fill or stroke; null for "none".</summary>
+        /// <summary>A brush for a fill or stroke; null for "none" and for paints that are no colour, such as gradients.</summary>
         internal static Brush? Paint(XElement e, string name, string unset, string opacity)
         {
             string value = Inherited(e, name) ?? unset;
             if (value == "none")
                 return null;
-            SolidColorBrush brush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(value));
+            Color color;
+            try
+            {
+                color = (Color)ColorConverter.ConvertFromString(value);
+            }
+            catch (FormatException)
+            {
+                return null;
+            }
+            SolidColorBrush brush = new SolidColorBrush(color);
             brush.Opacity = Number(Inherited(e, opacity) ?? "1");
             return brush;
         }
