@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using Xunit;
@@ -96,6 +97,34 @@ namespace PaintMagic.Tests
             task.GetPixelsDigital2(render, "digital.svg");
             var fills = XDocument.Load("digital.svg").Root!.Elements(Svg + "text").OrderBy(t => t.Value).Select(t => (string?)t.Attribute("fill"));
             Assert.Equal(new[] { "#C81E1E", "#0A0A5A" }, fills);
+        }
+
+        [Fact]
+        public void GetPixelsDigital2_OnAnSvgFile_KeepsItsNamespaceAndViewBox()
+        {
+            // As the SVG page sets the task up: the file as loaded, its size and its fill colours.
+            File.WriteAllText("picture.svg", "<svg xmlns='http://www.w3.org/2000/svg' width='40' height='20' viewBox='10 20 40 20'>" +
+                "<path d='M10 20h20v20h-20z' fill='#C81E1E'/><g fill='#0A0A5A'><path d='M30 20h20v20h-20z'/></g></svg>");
+            PaintTask task = new PaintTask
+            {
+                svgDocument = XDocument.Load("picture.svg"),
+                img_width = 40,
+                img_height = 20,
+                clr_buf = new byte[] { 200, 30, 30, 10, 10, 90 },
+                clr_count = 2,
+                digital_clr = "#000000",
+                digital_opacity = 1,
+                fill_opacity = 0.5,
+            };
+            task.GetPixelsDigital2(Pictures.Bgra(80, 40, (x, y) => x < 40 ? Red : Navy), "digital2.svg");
+
+            XElement root = XDocument.Load("digital2.svg").Root!;
+            Assert.Equal("0.5", (string?)root.Element(Svg + "g")!.Attribute("fill-opacity"));
+            var texts = root.Elements(Svg + "text").OrderBy(t => t.Value).ToList();
+            Assert.Equal(new[] { "1", "2" }, texts.Select(t => t.Value));
+            Assert.InRange((double)texts[0].Attribute("x")!, 18, 22);
+            Assert.InRange((double)texts[0].Attribute("y")!, 28, 32);
+            Assert.InRange((double)texts[1].Attribute("x")!, 38, 42);
         }
     }
 }
