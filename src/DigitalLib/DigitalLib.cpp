@@ -80,6 +80,21 @@ int LabelRegions(const std::vector<int>& value, int width, int height, std::vect
     return count;
 }
 
+// Moves every centre (3 values) to the weighted mean of the items (3 values each) it owns;
+// a centre that owns nothing keeps its value.
+void MoveToMeans(const std::vector<int>& owner, const std::vector<double>& items, const std::vector<double>& weight,
+                 std::vector<double>& centers)
+{
+    std::vector<double> acc(centers.size() / 3 * 4, 0.0);
+    for (size_t i = 0; i < owner.size(); ++i) {
+        for (int c = 0; c < 3; ++c) acc[owner[i] * 4 + c] += items[i * 3 + c] * weight[i];
+        acc[owner[i] * 4 + 3] += weight[i];
+    }
+    for (size_t k = 0; k < centers.size() / 3; ++k)
+        if (acc[k * 4 + 3] > 0)
+            for (int c = 0; c < 3; ++c) centers[k * 3 + c] = acc[k * 4 + c] / acc[k * 4 + 3];
+}
+
 // ---------------------------------------------------------------- SLIC
 
 struct SlicCenter {
@@ -466,14 +481,7 @@ DIGITAL_API int GetMainClrs(const uint8_t* bitmap, int width, int height, int cl
         }
         if (!changed && round > 0)
             break;
-        std::vector<double> acc(clr_count * 4, 0.0);
-        for (size_t i = 0; i < n; ++i) {
-            for (int c = 0; c < 3; ++c) acc[owner[i] * 4 + c] += colors[i * 3 + c] * counts[i];
-            acc[owner[i] * 4 + 3] += counts[i];
-        }
-        for (int k = 0; k < clr_count; ++k)
-            if (acc[k * 4 + 3] > 0)
-                for (int c = 0; c < 3; ++c) centers[k * 3 + c] = acc[k * 4 + c] / acc[k * 4 + 3];
+        MoveToMeans(owner, colors, counts, centers);
     }
     std::vector<int> order(clr_count);
     for (int k = 0; k < clr_count; ++k) order[k] = k;
@@ -628,14 +636,7 @@ DIGITAL_API int SLICFinish(void* obj, int* clr_map, uint32_t* plattle_pix_count,
         }
         if (!s->re_clr || round == rounds - 1)
             break;
-        std::vector<double> acc(clr_count * 4, 0.0);
-        for (int k = 0; k < spx; ++k) {
-            for (int c = 0; c < 3; ++c) acc[choice[k] * 4 + c] += mean[k * 3 + c] * size[k];
-            acc[choice[k] * 4 + 3] += size[k];
-        }
-        for (int i = 0; i < clr_count; ++i)
-            if (acc[i * 4 + 3] > 0)
-                for (int c = 0; c < 3; ++c) palette[i * 3 + c] = acc[i * 4 + c] / acc[i * 4 + 3];
+        MoveToMeans(choice, mean, size, palette);
     }
     for (int i = 0; i < clr_count; ++i) {
         if (plattle_pix_count != nullptr) plattle_pix_count[i] = 0;
