@@ -145,33 +145,41 @@ namespace PaintMagic.Pages
 
             if (saveFileDialog.ShowDialog() == true)
             {
-                // Pixel size is width * 900 / 96 at 300 DPI, which is three times the
-                // device-independent size at 96 DPI (300 / 96 * 3 = 900 / 96); a 200-unit wide
-                // image gives 1875 pixels. This must match the threefold svgSaveImage size set
-                // next.
-                RenderTargetBitmap renderTargetBitmap = new RenderTargetBitmap((int)(svgImage.Width * 900 / 96), (int)(svgImage.Height * 900 / 96), 300, 300, PixelFormats.Pbgra32);
-
-                svgSaveImage.Width = svgImage.Width * 3;
-                svgSaveImage.Height = svgImage.Height * 3;
-                svgSaveImage.SetImage(svgImage.SVG.Filename);
-                // Lets the dispatcher run layout and rendering for the hidden save image before it
-                // is captured; rendering straight after SetImage would capture the previous or
-                // empty layout.
-                UCSvgToDigital.DoEvents(this.Dispatcher);
-                // Renders the SVGImage alone, not bdSaveImage, so the white backing border is not
-                // part of this export.
-                renderTargetBitmap.Render(svgSaveImage);
-
-                FileStream fileStream = new FileStream(saveFileDialog.FileName, FileMode.Create);
-
-                BmpBitmapEncoder encoder2 = new BmpBitmapEncoder();
-                encoder2.Frames.Add(BitmapFrame.Create(renderTargetBitmap));
-                encoder2.Save(fileStream);
-
-                fileStream.Close();
-                fileStream.Dispose();
-                MessageBox.Show("导出完成！");
+                SaveSvgAsBmp(svgImage.SVG.Filename, saveFileDialog.FileName);
             }
+        }
+
+        /// <summary>
+        /// Renders an SVG file at the picture's size, three times over at 300 DPI, into a BMP file.
+        /// </summary>
+        private void SaveSvgAsBmp(string svg_file, string bmp_file)
+        {
+            // Pixel size is width * 900 / 96 at 300 DPI, which is three times the
+            // device-independent size at 96 DPI (300 / 96 * 3 = 900 / 96); a 200-unit wide
+            // image gives 1875 pixels. This must match the threefold svgSaveImage size set
+            // next.
+            RenderTargetBitmap renderTargetBitmap = new RenderTargetBitmap((int)(svgImage.Width * 900 / 96), (int)(svgImage.Height * 900 / 96), 300, 300, PixelFormats.Pbgra32);
+
+            svgSaveImage.Width = svgImage.Width * 3;
+            svgSaveImage.Height = svgImage.Height * 3;
+            svgSaveImage.SetImage(svg_file);
+            // Lets the dispatcher run layout and rendering for the hidden save image before it
+            // is captured; rendering straight after SetImage would capture the previous or
+            // empty layout.
+            UCSvgToDigital.DoEvents(this.Dispatcher);
+            // Renders the SVGImage alone, not bdSaveImage, so the white backing border is not
+            // part of this export.
+            renderTargetBitmap.Render(svgSaveImage);
+
+            FileStream fileStream = new FileStream(bmp_file, FileMode.Create);
+
+            BmpBitmapEncoder encoder2 = new BmpBitmapEncoder();
+            encoder2.Frames.Add(BitmapFrame.Create(renderTargetBitmap));
+            encoder2.Save(fileStream);
+
+            fileStream.Close();
+            fileStream.Dispose();
+            MessageBox.Show("导出完成！");
         }
 
 
@@ -233,19 +241,7 @@ namespace PaintMagic.Pages
 
             if (saveFileDialog.ShowDialog() == true)
             {
-                RenderTargetBitmap renderTargetBitmap = new RenderTargetBitmap(current_task.img_width * 900 / 96, current_task.img_height * 900 / 96, 300, 300, PixelFormats.Pbgra32);
-                svgSaveImage.Width = current_task.img_width * 3;
-                svgSaveImage.Height = current_task.img_height * 3;
-                svgSaveImage.SetImage("digital2.svg");
-                UCSvgToDigital.DoEvents(this.Dispatcher);
-                renderTargetBitmap.Render(svgSaveImage);
-
-                FileStream fileStream = new FileStream(saveFileDialog.FileName, FileMode.Create);
-                BmpBitmapEncoder encoder = new BmpBitmapEncoder();
-                encoder.Frames.Add(BitmapFrame.Create(renderTargetBitmap));
-                encoder.Save(fileStream);
-                fileStream.Close();
-                MessageBox.Show("导出完成！");
+                SaveSvgAsBmp("digital2.svg", saveFileDialog.FileName);
             }
 
         }
