@@ -162,6 +162,9 @@ namespace PaintMagic.Pages
 
             svgSaveImage.Width = svgImage.Width * 3;
             svgSaveImage.Height = svgImage.Height * 3;
+            // The border holding svgSaveImage must be as large, or layout clips the render to it.
+            bdSaveImage.Width = svgSaveImage.Width;
+            bdSaveImage.Height = svgSaveImage.Height;
             svgSaveImage.SetImage(svg_file);
             // Lets the dispatcher run layout and rendering for the hidden save image before it
             // is captured; rendering straight after SetImage would capture the previous or
