@@ -121,8 +121,6 @@ void UpdateCenters(SlicState& s)
     std::vector<int> count(s.centers.size(), 0);
     for (int p = 0; p < (int)s.label.size(); ++p) {
         int k = s.label[p];
-        if (k < 0)
-            continue;
         double* acc = &sum[k * 5];
         acc[0] += s.lab[p].l;
         acc[1] += s.lab[p].a;
@@ -608,7 +606,7 @@ DIGITAL_API int SLICFinish(void* obj, int* clr_map, uint32_t* plattle_pix_count,
     std::vector<double> mean(spx * 3, 0.0);
     std::vector<double> size(spx, 0.0);
     for (size_t p = 0; p < s->label.size(); ++p) {
-        int k = std::max(0, s->label[p]);
+        int k = s->label[p];
         for (int c = 0; c < 3; ++c) mean[k * 3 + c] += s->rgb[p * 3 + c];
         size[k] += 1;
     }
@@ -644,7 +642,7 @@ DIGITAL_API int SLICFinish(void* obj, int* clr_map, uint32_t* plattle_pix_count,
             outputpaltte[i * 3 + c] = (uint8_t)std::lround(std::clamp(palette[i * 3 + c], 0.0, 255.0));
     }
     for (size_t p = 0; p < s->label.size(); ++p) {
-        int i = choice[std::max(0, s->label[p])];
+        int i = choice[s->label[p]];
         if (clr_map != nullptr) clr_map[p] = i;
         if (plattle_pix_count != nullptr) ++plattle_pix_count[i];
     }
