@@ -60,6 +60,8 @@ namespace PaintMagic.Pages
         private void btnSelect_Click(object sender, RoutedEventArgs e)
         {
             OpenFileDialog openFileDialog = new OpenFileDialog();
+            // The working files are relative paths, so the dialog must not move the working directory.
+            openFileDialog.RestoreDirectory = true;
             openFileDialog.Filter = "图像文件|*.jpg;*.jpeg;*.png;*.bmp;|所有文件|*.*";
             openFileDialog.Title = "请选择一张图片";
             if (openFileDialog.ShowDialog() == true)
@@ -645,6 +647,7 @@ namespace PaintMagic.Pages
             }
 
             SaveFileDialog saveFileDialog = new SaveFileDialog();
+            saveFileDialog.RestoreDirectory = true;
             saveFileDialog.Filter = "矢量图文件|*.svg;|所有文件|*.*";
             saveFileDialog.Title = "请选择保存文件";
             if (saveFileDialog.ShowDialog() == true)
@@ -663,6 +666,7 @@ namespace PaintMagic.Pages
             }
 
             SaveFileDialog saveFileDialog = new SaveFileDialog();
+            saveFileDialog.RestoreDirectory = true;
             saveFileDialog.Filter = "位图文件|*.bmp;|所有文件|*.*";
             saveFileDialog.Title = "请选择保存文件";
 
@@ -713,6 +717,7 @@ namespace PaintMagic.Pages
             }
 
             SaveFileDialog saveFileDialog = new SaveFileDialog();
+            saveFileDialog.RestoreDirectory = true;
             saveFileDialog.Filter = "矢量图文件|*.svg;|所有文件|*.*";
             saveFileDialog.Title = "请选择保存文件";
             if (saveFileDialog.ShowDialog() == true)
@@ -731,6 +736,7 @@ namespace PaintMagic.Pages
             }
 
             SaveFileDialog saveFileDialog = new SaveFileDialog();
+            saveFileDialog.RestoreDirectory = true;
             saveFileDialog.Filter = "位图文件|*.bmp;|所有文件|*.*";
             saveFileDialog.Title = "请选择保存文件";
 

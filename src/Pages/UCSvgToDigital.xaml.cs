@@ -139,6 +139,8 @@ namespace PaintMagic.Pages
                 return;
             }
             SaveFileDialog saveFileDialog = new SaveFileDialog();
+            // The working files are relative paths, so the dialog must not move the working directory.
+            saveFileDialog.RestoreDirectory = true;
             saveFileDialog.Filter = "位图文件|*.bmp;|所有文件|*.*";
             saveFileDialog.Title = "请选择保存文件";
 
@@ -215,6 +217,7 @@ namespace PaintMagic.Pages
                 return;
             }
             SaveFileDialog saveFileDialog = new SaveFileDialog();
+            saveFileDialog.RestoreDirectory = true;
             saveFileDialog.Filter = "矢量图文件|*.svg;|所有文件|*.*";
             saveFileDialog.Title = "请选择保存文件";
 
@@ -238,6 +241,7 @@ namespace PaintMagic.Pages
                 return;
             }
             SaveFileDialog saveFileDialog = new SaveFileDialog();
+            saveFileDialog.RestoreDirectory = true;
             saveFileDialog.Filter = "位图文件|*.bmp;|所有文件|*.*";
             saveFileDialog.Title = "请选择保存文件";
 
@@ -363,6 +367,7 @@ namespace PaintMagic.Pages
         private void btnSelect_Click(object sender, RoutedEventArgs e)
         {
             OpenFileDialog openFileDialog = new OpenFileDialog();
+            openFileDialog.RestoreDirectory = true;
             openFileDialog.Filter = "矢量图文件|*.svg;|所有文件|*.*";
             openFileDialog.Title = "请选择一张图片";
 

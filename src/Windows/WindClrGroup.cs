@@ -47,6 +47,8 @@ namespace PaintMagic.Windows
                 return;
             }
             SaveFileDialog sfd = new SaveFileDialog(); //文件保存对话框
+            // The program's working files are relative paths, so the dialog must not move the working directory.
+            sfd.RestoreDirectory = true;
             sfd.Filter = "色库文件|*.txt;|所有文件|*.*"; //设置文件类型     
             sfd.Title = "请选择保存文件";  //设置文件对话框标题
             // ShowDialog returns bool?; the cast works because a closed modal dialog yields true
@@ -71,6 +73,7 @@ namespace PaintMagic.Windows
         private void btnImp_Click(object sender, RoutedEventArgs e)
         {
             OpenFileDialog ofd = new OpenFileDialog();
+            ofd.RestoreDirectory = true;
             ofd.Filter = "色库文件|*.txt;|所有文件|*.*"; //设置文件类型     
             ofd.Title = "请选择色库配置文件";  //设置文件对话框标题
             if ((bool)ofd.ShowDialog())

@@ -120,6 +120,8 @@ namespace PaintMagic.Windows
                 return;
             }
             SaveFileDialog sfd = new SaveFileDialog(); //文件保存对话框
+            // The program's working files are relative paths, so the dialog must not move the working directory.
+            sfd.RestoreDirectory = true;
             sfd.Filter = "色库文件|*.txt;|所有文件|*.*"; //设置文件类型     
             sfd.Title = "请选择保存文件";  //设置文件对话框标题
             if ((bool)sfd.ShowDialog())
