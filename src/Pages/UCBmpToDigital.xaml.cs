@@ -106,14 +106,15 @@ namespace PaintMagic.Pages
         */
         private bool CheckTaskState(PaintTask.Task_Step step)
         {
-            int req_clr_count = int.Parse(tbClrCount.Text);
-            double req_export_cm = double.Parse(tbExportCm.Text);
-            int req_quality = int.Parse(tbQuality.Text);
+            // A blank or non-numeric box reads as -1, which the range checks below refuse.
+            int req_clr_count = int.TryParse(tbClrCount.Text, out int clr_count) ? clr_count : -1;
+            double req_export_cm = double.TryParse(tbExportCm.Text, out double export_cm) ? export_cm : -1;
+            int req_quality = int.TryParse(tbQuality.Text, out int quality) ? quality : -1;
             bool req_match_clr = cbMatchClrGroup.IsChecked!.Value;
             bool req_digital_clr_org = cbColorOrigin.IsChecked!.Value;
             string req_digital_clr = tbNumberColor.Text;
-            double req_digital_opacity = double.Parse(tbNumberOpacity.Text);
-            double req_fill_opacity = double.Parse(tbTransparency.Text);
+            double req_digital_opacity = double.TryParse(tbNumberOpacity.Text, out double digital_opacity) ? digital_opacity : -1;
+            double req_fill_opacity = double.TryParse(tbTransparency.Text, out double fill_opacity) ? fill_opacity : -1;
 
             // A blank licence code marks the trial edition. The checkbox is cleared here so the
             // next call does not show the same refusal again.
@@ -306,10 +307,11 @@ namespace PaintMagic.Pages
         */
         private void btnClrBoard_Click(object sender, RoutedEventArgs e)
         {
-            int req_clr_count = int.Parse(tbClrCount.Text);
+            // Read only once CheckTaskState has accepted them, so they have parsed by then.
+            int.TryParse(tbClrCount.Text, out int req_clr_count);
             bool req_match_clr = cbMatchClrGroup.IsChecked!.Value;
-            double req_export_cm = double.Parse(tbExportCm.Text);
-            int req_quality = int.Parse(tbQuality.Text);
+            double.TryParse(tbExportCm.Text, out double req_export_cm);
+            int.TryParse(tbQuality.Text, out int req_quality);
 
             if (!CheckTaskState(PaintTask.Task_Step.TASK_SELECT_FILE))
             { return; }
@@ -357,7 +359,7 @@ namespace PaintMagic.Pages
         private void btnSlic_Click(object sender, RoutedEventArgs e)
         {
 
-            int req_clr_count = int.Parse(tbClrCount.Text);
+            int.TryParse(tbClrCount.Text, out int req_clr_count);
             bool req_match_clr = cbMatchClrGroup.IsChecked!.Value;
 
             if (!CheckTaskState(PaintTask.Task_Step.TASK_CLR_BOARD))
