@@ -423,10 +423,18 @@ namespace PaintMagic.Pages
             bool org_clr = cbColorOrigin.IsChecked.Value;
             string num_clr = tbNumberColor.Text;
 
-            // Parse uses the current culture and throws on empty or malformed input, leaving the
-            // conversion undone.
-            double opacity = Double.Parse(tbNumberOpacity.Text);
-            double transparency = Double.Parse(tbTransparency.Text);
+            // TryParse uses the current culture; empty or malformed input shows the bitmap page's
+            // range message and leaves the conversion undone.
+            if (!Double.TryParse(tbNumberOpacity.Text, out double opacity))
+            {
+                MessageBox.Show("色号不透明度范围不能超出0~1！");
+                return;
+            }
+            if (!Double.TryParse(tbTransparency.Text, out double transparency))
+            {
+                MessageBox.Show("色块不透明度范围不能超出0~1！");
+                return;
+            }
 
             // Stride in bytes for 32-bit pixels: width * 4 * task_rate. Example: width 500, rate 2
             // gives 4000 bytes per row.
