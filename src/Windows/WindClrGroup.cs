@@ -91,7 +91,7 @@ namespace PaintMagic.Windows
                 {
                     string line2 = line.TrimEnd('\r'); //去掉尾部的换行符
                     // Whitespace-only lines are skipped; any other line without a ':' or with
-                    // fewer than six hex digits throws.
+                    // fewer than six hex digits fails the import, as SaveColor refuses it too.
                     if (line.Trim() == "")   //空行不处理
                         continue;
                     // Full-width colons are treated as ASCII colons, and spaces and tabs are
@@ -100,6 +100,11 @@ namespace PaintMagic.Windows
                     line2 = line2.Replace(" ", "");
                     line2 = line2.Replace("\t", "");
                     string[] vals = line2.Split(':');
+                    if (vals.Length < 2 || vals[1].Length < 6)
+                    {
+                        System.Windows.MessageBox.Show("没有解析到正确的色库数据。");
+                        return;
+                    }
                     clr_code = vals[0];
                     string rgb = vals[1];
                     // Two hex digits per channel: "0A00FF" gives R=10, G=0, B=255.
