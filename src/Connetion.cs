@@ -39,7 +39,7 @@ namespace PaintMagic
                 {
                     requestStream.Write(dataBytes, 0, dataBytes.Length);
                 }
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 using (Stream responseStream = response.GetResponseStream())
                 {
                     using (StreamReader reader = new StreamReader(responseStream))
@@ -208,7 +208,7 @@ namespace PaintMagic
                 
             }
             list_current_groups=list_groups;
-            return enum_ret_success;
+            return stat;
         }
         
         static internal int SaveColor(string clr_info)

@@ -47,7 +47,7 @@ namespace PaintMagic.Tests
         public void GetColorsAndCheckAuth_WhenRefused()
         {
             List<ColorGroup> groups = new List<ColorGroup> { new ColorGroup { tag = "old" } };
-            Assert.Equal(Connetion.enum_ret_success, Connetion.GetColors(groups));
+            Assert.Equal(Connetion.enum_ret_licence_error, Connetion.GetColors(groups));
             Assert.Empty(groups);
             Assert.Equal(0, Connetion.CheckAuth("picture.jpg"));
         }
