@@ -513,12 +513,12 @@ namespace PaintMagic.Pages
             Point mousePosition = e.GetPosition(tbMain);
 
             // 计算缩放比例
-            double scaleFactor = 1.1;  // 每次滚动放大或缩小的比例
+            double scaleFactor = 1 + ZoomIncrement;  // 每次滚动放大或缩小的比例
             // Each wheel notch scales by 1.1 in or 0.9 out, so zooming in and then out does not
             // land exactly back on the starting scale.
             if (e.Delta < 0)
             {
-                scaleFactor = 0.9;
+                scaleFactor = 1 - ZoomIncrement;
             }
 
             // 获取选中图像
