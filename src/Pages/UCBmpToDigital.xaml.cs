@@ -437,8 +437,8 @@ namespace PaintMagic.Pages
                 // Pbgra32 uses 4 bytes per pixel, so a row is width*4*rate bytes and the buffer
                 // holds rate*height rows. For example, width 100 and rate 2 gives an 800-byte
                 // stride.
-                int row_count = (current_task.img_width * 4) * current_task.task_rate;
-                byte[] buffer = new byte[row_count * current_task.img_height * current_task.task_rate];
+                int stride = (current_task.img_width * 4) * current_task.task_rate;
+                byte[] buffer = new byte[stride * current_task.img_height * current_task.task_rate];
 
                 // 绘制到画板
                 cvMain.Children.Clear();
@@ -466,7 +466,7 @@ namespace PaintMagic.Pages
                 DoEvents(this.Dispatcher);
                 // 2. 渲染成数组
                 renderBitmap.Render(cvMain);
-                renderBitmap.CopyPixels(buffer, row_count, 0);
+                renderBitmap.CopyPixels(buffer, stride, 0);
 
                 // Storing these settings marks them as the ones the numbered picture was built
                 // with. CheckTaskState compares against them to decide when a re-render is needed.

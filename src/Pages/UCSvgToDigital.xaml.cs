@@ -178,9 +178,9 @@ namespace PaintMagic.Pages
 
             FileStream fileStream = new FileStream(bmp_file, FileMode.Create);
 
-            BmpBitmapEncoder encoder2 = new BmpBitmapEncoder();
-            encoder2.Frames.Add(BitmapFrame.Create(renderTargetBitmap));
-            encoder2.Save(fileStream);
+            BmpBitmapEncoder encoder = new BmpBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(renderTargetBitmap));
+            encoder.Save(fileStream);
 
             fileStream.Close();
             fileStream.Dispose();
@@ -307,7 +307,7 @@ namespace PaintMagic.Pages
                             byte g = Convert.ToByte(color_key.Substring(pos + 3, 2), 16);
                             byte b = Convert.ToByte(color_key.Substring(pos + 5, 2), 16);
                             bool has = false;
-                            int param = r + g + b;
+                            int rgb_sum = r + g + b;
                             int insert_pos = 0;
                             for (int j = 0; j < all_clrs.Count; j += 3)
                             {
@@ -320,7 +320,7 @@ namespace PaintMagic.Pages
                                 // after the last existing colour that is brighter by this sum.
                                 // Example: existing sums 600 and 300, new sum 450, insert_pos is
                                 // 3, between them.
-                                if (all_clrs[j] + all_clrs[j + 1] + all_clrs[j + 2] > param)
+                                if (all_clrs[j] + all_clrs[j + 1] + all_clrs[j + 2] > rgb_sum)
                                 {
                                     insert_pos = j + 3;
                                 }
@@ -438,8 +438,8 @@ namespace PaintMagic.Pages
 
             // Stride in bytes for 32-bit pixels: width * 4 * task_rate. Example: width 500, rate 2
             // gives 4000 bytes per row.
-            int line = current_task.img_width * 4 * current_task.task_rate;
-            byte[] pix_buf = new byte[line * current_task.img_height * current_task.task_rate];
+            int stride = current_task.img_width * 4 * current_task.task_rate;
+            byte[] pix_buf = new byte[stride * current_task.img_height * current_task.task_rate];
 
             // DPI of 96 * task_rate makes the bitmap task_rate times the element's
             // device-independent size, so the whole image fills it at higher resolution.
@@ -456,7 +456,7 @@ namespace PaintMagic.Pages
             svgSaveImage.SetImage(svgImage.SVG.Filename);
             UCSvgToDigital.DoEvents(this.Dispatcher);
             renderTargetBitmap.Render(bdSaveImage);
-            renderTargetBitmap.CopyPixels(pix_buf, line, 0);
+            renderTargetBitmap.CopyPixels(pix_buf, stride, 0);
 
 
             current_task.digital_clr_org = org_clr;
