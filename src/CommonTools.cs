@@ -10,9 +10,9 @@ namespace PaintMagic
         public static void ConvertToCMYK(byte R,byte G,byte B,out byte C, out byte M, out byte Y, out byte K)
         {
             // 将RGB值转换为0到1之间的标准化值  
-            double r = (double)R / 255.0;
-            double g = (double)G / 255.0;
-            double b = (double)B / 255.0;
+            double r = R / 255.0;
+            double g = G / 255.0;
+            double b = B / 255.0;
 
             // 计算K值  
             double k = 1 - Math.Max(r, Math.Max(g, b));

@@ -72,9 +72,9 @@ namespace PaintMagic.Windows
                 TextBlock tbB = new TextBlock();
                 tbB.Width = 30;
                 tbB.Text = "B:" + clr_buf[i * 3 + 2].ToString();
-                int R = (int)clr_buf[i * 3];
-                int G = (int)clr_buf[i * 3 + 1];
-                int B = (int)clr_buf[i * 3 + 2];
+                int R = clr_buf[i * 3];
+                int G = clr_buf[i * 3 + 1];
+                int B = clr_buf[i * 3 + 2];
                 Color clr = System.Windows.Media.Color.FromRgb((byte)R, (byte)G, (byte)B);
 
                 // Without pixel counts every colour gets an equal share; integer division first,
