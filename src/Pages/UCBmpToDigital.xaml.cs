@@ -369,8 +369,7 @@ namespace PaintMagic.Pages
             // afterwards to hide unused colours.
             current_task.SlicImage(15, 11, req_match_clr);
             RefreshColorBoard(req_clr_count);
-            BitmapSource rend_bmp = CreateBitmapSourceFromRgbArray();
-            imRendering.Source = rend_bmp;
+            imRendering.Source = CreateBitmapSourceFromRgbArray();
             tbMain.SelectedIndex = 1;
         }
 
@@ -529,11 +528,8 @@ namespace PaintMagic.Pages
             ScaleTransform currentScale = (((activeElement.RenderTransform as TransformGroup)!.Children[0]) as ScaleTransform)!;
             TranslateTransform currentTrans = (((activeElement.RenderTransform as TransformGroup)!.Children[1]) as TranslateTransform)!;
 
-            double newScaleX = currentScale.ScaleX * scaleFactor;
-            double newScaleY = currentScale.ScaleY * scaleFactor;
-
-            currentScale.ScaleX = newScaleX;
-            currentScale.ScaleY = newScaleY;
+            currentScale.ScaleX *= scaleFactor;
+            currentScale.ScaleY *= scaleFactor;
 
             // This keeps the point under the mouse fixed while zooming: newT = T*f - m*(f-1). For
             // example, T=0, m=100, f=1.1 gives T=-10, so content that was at screen x 100 stays at
@@ -569,8 +565,7 @@ namespace PaintMagic.Pages
 
         private void tbMain_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            Point mousePosition = e.GetPosition(tbMain);
-            lastMousePosition = mousePosition;
+            lastMousePosition = e.GetPosition(tbMain);
             in_press = true;
             e.Handled = true;
         }

@@ -50,10 +50,8 @@ namespace PaintMagic.Pages
             ScaleTransform scale = (ScaleTransform)(element.RenderTransform as TransformGroup).Children[0];
             TranslateTransform translate = (TranslateTransform)(element.RenderTransform as TransformGroup).Children[1];
 
-            double newScaleX = scale.ScaleX * zoomDelta;
-            double newScaleY = scale.ScaleY * zoomDelta;
-            scale.ScaleX = newScaleX;
-            scale.ScaleY = newScaleY;
+            scale.ScaleX *= zoomDelta;
+            scale.ScaleY *= zoomDelta;
 
             // Keeps the point under the cursor fixed while zooming: new translate = old translate
             // * k - mouse * (k - 1). Example: k = 1.1, translate 0, mouse X 100 gives X = -10, so
@@ -84,8 +82,7 @@ namespace PaintMagic.Pages
 
         private void tbMain_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            Point mousePosition = e.GetPosition(tbMain);
-            lastMousePosition = mousePosition;
+            lastMousePosition = e.GetPosition(tbMain);
             in_press = true;
             e.Handled = true;
         }
