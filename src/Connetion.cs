@@ -186,7 +186,7 @@ namespace PaintMagic
             Dictionary<string, object> send_info = new Dictionary<string, object>() { };
             Dictionary<string, object> recive_info = new Dictionary<string, object>();
             int stat = DoTask("GetColors", send_info, ref recive_info);
-            if (stat == 0)
+            if (stat == enum_ret_success)
             {
                 string[] all_clrs = recive_info["ALL_CLRS"].ToString().Split('\n');
                 foreach (string str in all_clrs)

@@ -10,7 +10,7 @@ using Microsoft.Win32;
 namespace PaintMagic.Windows
 {
     /// <summary>
-    /// WindClrGrop.xaml 的交互逻辑
+    /// WindClrGroup.xaml 的交互逻辑
     /// </summary>
     public partial class WindClrGroup : Window
     {
@@ -125,7 +125,7 @@ namespace PaintMagic.Windows
                     dtColors = dtTemp;
                     //导入并保存色库
                     int err= Connetion.SaveColor(context);
-                    if (err != 0)
+                    if (err != Connetion.enum_ret_success)
                     {
                         System.Windows.MessageBox.Show("保存色库失败！" + err);
                         return;
@@ -152,7 +152,7 @@ namespace PaintMagic.Windows
             //加载色库
             List<ColorGroup> ClrGroup = new List<ColorGroup>();
             // A non-zero result leaves the table empty and the grid unbound.
-            if (Connetion.GetColors(ClrGroup)!=0)
+            if (Connetion.GetColors(ClrGroup)!=Connetion.enum_ret_success)
             {
                 return;
             }
